@@ -1,0 +1,14 @@
+namespace WELLELIN
+{
+    public enum ServerStatus
+    {
+        /// <summary>
+        /// Unknown is the default value, 0.
+        /// </summary>
+        Unknown,
+        Live,
+        Unstable,
+        Down,
+        Maintenance,
+    }
+}
