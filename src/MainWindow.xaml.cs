@@ -76,7 +76,7 @@ namespace WELLELIN
                     UserDataFolder = Consts.AppDataPath()
                 };
                 // Actions to apply once CoreWebView2 is ready
-                mainView.CoreWebView2Ready += (sender, args) =>
+                mainView.CoreWebView2InitializationCompleted += (sender, args) =>
                 {
                     InitMainView();
                 };
@@ -496,7 +496,7 @@ namespace WELLELIN
                 string? name = null;
                 switch (option)
                 {
-                    case Option.CHECK_INTEGRITY:
+                    case Option.CheckFileIntegrity:
                         name = Localization.OPTION_CHECK_INTEGRITY;
                         break;
                 }
@@ -686,6 +686,12 @@ namespace WELLELIN
         public void AddOption(Option option)
         {
             _options.Add(option);
+        }
+
+        // Save the user settings before the launcher shuts down
+        public void SaveUserSettings()
+        {
+            Settings.Default.Save();
         }
 
         public enum DpiType

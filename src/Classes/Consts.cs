@@ -40,6 +40,7 @@ namespace WELLELIN.Classes
         /// </summary>
         public static readonly bool IsAtv = LauncherStage.EndsWith("atv");
         public static readonly bool IsPTU = LauncherStage.EndsWith("ptu");
+        public static readonly bool IsDUALNR = LauncherStage.EndsWith("dualnr");
 
         /// <summary>
         /// Load Balancer URL

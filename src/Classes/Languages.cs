@@ -41,7 +41,7 @@ class Languages
 	/// </summary>
 	public static string LocalizeUpdateStep(UpdateStep step)
 	{
-		if (step == UpdateStep.UpdateDotNET)
+		if (step == UpdateStep.UpdateDotNet)
 			return null;
 		else if (step == UpdateStep.UpdateVCRedist)
 			return null;
@@ -58,7 +58,7 @@ class Languages
 	/// </summary>
 	public static string LocalizeUpdateComponent(UpdateComponent component)
 	{
-		if (component == UpdateComponent.DotNET)
+		if (component == UpdateComponent.DotNet)
 			return ".NET";
 		else if (component == UpdateComponent.Webview2)
 			return "Webview2";
@@ -78,7 +78,7 @@ class Languages
 	/// </summary>
 	public static string LocalizeUpdateStepComponent(UpdateStep step)
 	{
-		if (step == UpdateStep.UpdateDotNET)
+		if (step == UpdateStep.UpdateDotNet)
 			return Localization.DOTNET;
 		else if (step == UpdateStep.UpdateVCRedist)
 			return Localization.VCREDIST;

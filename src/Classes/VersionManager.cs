@@ -642,7 +642,7 @@ namespace WELLELIN.Classes
         {
             var antiCheat = _antiCheat;
             var result = antiCheat.InitializeSDK(null, null);
-            if (result != AntiCheat.Result.Success)
+            if (result != AntiCheat.InitResult.Success)
             {
                 Logging.WriteLine("Initialize EQU8 SDK failed");
                 return UpdateFlow.Error;
@@ -658,8 +658,8 @@ namespace WELLELIN.Classes
                 OnDownloadProgress(UpdateComponent.EQU8, stats);
             };
 
-            result = antiCheat.UpdateSDK(progress, downloadProgress);
-            if (result != AntiCheat.Result.Success)
+            var updateResult = antiCheat.UpdateSDK(progress, downloadProgress);
+            if (updateResult != AntiCheat.UpdateResult.Success)
             {
                 Logging.WriteLine("Update EQU8 SDK failed");
                 return UpdateFlow.Error;
@@ -1324,7 +1324,7 @@ namespace WELLELIN.Classes
 
         public void HandleMessage(UpdateMessage message)
         {
-            HandleMessageType(message.Message);
+            HandleMessageType((dynamic)message.Message);
         }
 
         private void HandleMessageType(UpdateStartMessage message)

@@ -82,7 +82,8 @@ namespace WELLELIN.Controllers
                 url = _eulaUrls[Languages.CurrentLanguageCode];
             }
             Logging.WriteLine("Checking EULA validated at url " + url);
-            if (EULAMessageBox.ShowPdfStream("Confirm Eula", new Uri(url)) == MessageBoxResult.Yes)
+            using (var stream = await _httpEula.GetStreamAsync(url))
+            if (EULAMessageBox.ShowRichTextStream("Confirm Eula", stream) == MessageBoxResult.Yes)
             {
                 Logging.WriteLine("User accepted updated EULA, proceeding");
                 // Saved so that the next start skips the prompt for this version.

@@ -1,7 +1,7 @@
 using System;
 
 
-namespace WELLELIN.Updater
+namespace WELLELIN.Classes
 {
     public class Update
     {

@@ -373,7 +373,7 @@ namespace WELLELIN.Updater
                 // Handle status messages
                 foreach (UpdateStatusMessage statusMessage in results[UpdateMessageType.Status])
                 {
-                    Controllers.Launcher.OnUpdateStatus(statusMessage);
+                    Launcher.OnUpdateStatus(statusMessage);
                 }
 
                 // Handle error messages
@@ -387,7 +387,7 @@ namespace WELLELIN.Updater
                     }
                     else if (errorMessage.ErrorMessage != null)
                     {
-                        Controllers.Launcher.OnUpdateError(errorMessage.ErrorMessage);
+                        Launcher.OnUpdateError(errorMessage.ErrorMessage);
                     }
                 }
 
@@ -595,7 +595,7 @@ namespace WELLELIN.Updater
             {
                 // With multiple processes, the elevated process is closed after the game step
                 // whatever its result. The game step is the last one, so its success maps to Done.
-                if (Updater.Consts.SingleProcess == false)
+                if (Consts.SingleProcess == false)
                 {
                     await InstallKill(cancellationToken);
                 }

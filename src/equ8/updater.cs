@@ -17,7 +17,7 @@ namespace equ8
         /// </summary>
         public enum equ8_ud_err
         {
-            none = 0,
+            success = 0,
             not_initialized,
             not_prepared,
             require_admin,
@@ -144,7 +144,7 @@ namespace equ8
             }
 
             is_loaded = true;
-            return equ8_ud_err.none;
+            return equ8_ud_err.success;
         }
 
         public static equ8_ud_err init(string config_override, log_callback cb, uint flags)

@@ -1,3 +1,4 @@
+using WELLELIN.Controllers;
 using WELLELIN.Updater;
 using SharpRaven;
 using SharpRaven.Data;
@@ -10,13 +11,8 @@ using System.Windows;
 using System.Windows.Forms;
 using System.Diagnostics;
 
-namespace WELLELIN.Controllers
+namespace WELLELIN.Classes
 {
-    public enum Option
-    {
-        CheckFileIntegrity
-    }
-
     /// <summary>
     /// Static launcher state shared by the window and script callbacks. Init must run first,
     /// because every other member uses _mainWindow or _updater.
@@ -58,11 +54,11 @@ namespace WELLELIN.Controllers
                 _ravenClient.Environment = Embed.ReleaseStage;
                 _ravenClient.Release = Embed.LauncherVersion;
 
-                // Consts.SingleProcess picks Single over Parent. Status, exception and error
+                // Consts.SingleProcess picks Standalone over Launcher. Status, exception and error
                 // reports come back through the three callbacks below.
                 _updater = new UpdateMainProcess(
-                      Consts.SingleProcess ? UpdateMainProcess.ProcessType.Single
-                            : UpdateMainProcess.ProcessType.Parent,
+                      Consts.SingleProcess ? UpdateMainProcess.ProcessType.Standalone
+                            : UpdateMainProcess.ProcessType.Launcher,
                       OnUpdateStatus,
                       OnUpdateException,
                       OnUpdateError);

@@ -1,0 +1,40 @@
+using System.IO;
+
+namespace WELLELIN.Tests
+{
+    public class BackupTests
+    {
+        private readonly string _binary = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".dll");
+
+        [Fact]
+        public void BackupMovesTheBinaryAsideAndReplacesAnOlderBackup()
+        {
+            File.WriteAllText(_binary, "current");
+            File.WriteAllText(_binary + ".old", "previous");
+
+            Downloader.BackupLauncherBinary(_binary);
+
+            Assert.False(File.Exists(_binary));
+            Assert.Equal("current", File.ReadAllText(_binary + ".old"));
+            Assert.False(Downloader.CheckBackup(_binary));
+            File.Delete(_binary + ".old");
+        }
+
+        [Fact]
+        public void BackupIsCleanedOnlyOnceTheNewBinaryStands()
+        {
+            File.WriteAllText(_binary + ".old", "previous");
+
+            Downloader.CleanBackup(_binary);
+            Assert.True(File.Exists(_binary + ".old"));
+
+            File.WriteAllText(_binary, "new");
+            Assert.True(Downloader.CheckBackup(_binary));
+            Downloader.CleanBackup(_binary);
+
+            Assert.False(File.Exists(_binary + ".old"));
+            Assert.False(Downloader.CheckBackup(_binary));
+            File.Delete(_binary);
+        }
+    }
+}
