@@ -43,6 +43,7 @@ namespace WELLELIN
             string mode = "";
 
             Consts.ParseArguments(args);
+            Launcher.ParseArguments(args);
             Consts.SetupConsts();
 
             Logging.WriteLine("Dual-Launcher " + type + " - " + lversion + " " + mode + " (rev " + commit + ")");
@@ -135,7 +136,7 @@ namespace WELLELIN
                 Arguments = string.Join(" ", argsAsList)
             });
 
-            Application.Current.Shutdown();
+            Application.Current?.Shutdown();
         }
     }
 }

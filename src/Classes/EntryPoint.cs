@@ -92,11 +92,12 @@ namespace WELLELIN.Classes
 			}
 			else
 			{
-				// When WebView2 is missing, this run only installs it and does not open the
-				// launcher UI, so the user has to start the launcher again. The remote versions
-				// are fetched first, ahead of the install.
+				// When WebView2 is missing, this run only installs it and relaunches the launcher,
+				// logging as the other branches do. The remote versions are fetched first, ahead
+				// of the install.
 				if (!VersionManager.IsWebview2Installed())
 				{
+					App.InitOutput(args.Contains("--relaunch"));
 					var token = new CancellationTokenSource();
 					var versionManager = new VersionManager(VersionManager.ProcessType.Standalone);
 					versionManager.GetRemoteVersionsAsync().Wait();

@@ -150,7 +150,7 @@ namespace WELLELIN.Updater
                 Downloader.BackupLauncherBinary(binaryPath);
             }
 
-            Action<int> extractProgress = (percent => OnProgress(UpdateComponent.Launcher, UpdateStatus.Verifying, percent));
+            Action<int> extractProgress = (percent => OnProgress(UpdateComponent.Launcher, UpdateStatus.Extracting, percent));
             Logging.WriteLine("Extracting Launcher Archive");
             await Task.Run(() =>
                 this._downloader.ExtractArchive(
@@ -251,6 +251,7 @@ namespace WELLELIN.Updater
             UpdateFlow returnValue = await this.UpdateGameAdminImplAsync(cancellationToken);
             if (returnValue == UpdateFlow.Pursue)
             {
+                File.WriteAllText(Consts.GameVersionFilepath(), this._remoteVersions.versionsGame.GameVersion);
                 File.WriteAllText(Consts.GameSha1Filepath(), this._remoteVersions.versionsGame.GameHashcommit);
             }
             else
