@@ -123,7 +123,8 @@ namespace WELLELIN
         {
             CloseOutput();
             Logging.WriteLine("Restarting...");
-            List<string> argsAsList = new List<string>(Environment.GetCommandLineArgs());
+            // The first command-line entry is this program's path, not an argument.
+            List<string> argsAsList = new List<string>(Environment.GetCommandLineArgs().Skip(1));
             // --relaunch makes the new process append to the existing log instead of truncating
             // it.
             argsAsList.Add("--relaunch");
@@ -133,7 +134,7 @@ namespace WELLELIN
             }
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName)
             {
-                Arguments = string.Join(" ", argsAsList)
+                Arguments = string.Join(" ", argsAsList.Select(arg => $"\"{arg}\""))
             });
 
             Application.Current?.Shutdown();

@@ -21,6 +21,21 @@ namespace WELLELIN.Tests
         }
 
         [Fact]
+        public void FolderCopyFailsWhenAFileOfASubfolderCannotBeCopied()
+        {
+            var source = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            var destination = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(Path.Combine(source, "sub"));
+            Directory.CreateDirectory(Path.Combine(destination, "sub"));
+            File.WriteAllText(Path.Combine(source, "sub", "script.lua"), "new");
+            File.WriteAllText(Path.Combine(destination, "sub", "script.lua"), "there");
+
+            Assert.False(Archive.CopyFolder(source, destination));
+            Directory.Delete(source, true);
+            Directory.Delete(destination, true);
+        }
+
+        [Fact]
         public void BackupIsCleanedOnlyOnceTheNewBinaryStands()
         {
             File.WriteAllText(_binary + ".old", "previous");

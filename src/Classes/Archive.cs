@@ -116,7 +116,8 @@ namespace WELLELIN.Classes
 				{
 					string name = Path.GetFileName(folder);
 					string dest = Path.Combine(destFolder, name);
-					CopyFolder(folder, dest);
+					if (!CopyFolder(folder, dest))
+						return false;
 				}
 			}
             catch

@@ -46,9 +46,11 @@ public class HardwareTest
     {
         uint videoCardTotal = 0;
 
-        ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_VideoController");
-        foreach (ManagementObject videoCard in searcher.Get())
+        using ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_VideoController");
+        using ManagementObjectCollection videoCards = searcher.Get();
+        foreach (ManagementObject videoCard in videoCards)
         {
+            using ManagementObject adapter = videoCard;
             // AdapterRAM values that are missing or not uint are skipped. The amounts of all
             // adapters are added together, so two 1 GB cards count as 2048 MB.
             var adapterRam = videoCard.Properties["AdapterRAM"].Value as uint?;

@@ -193,27 +193,39 @@ namespace WELLELIN.Classes
         }
 
         /// <summary>
-        /// Polls about every 9 seconds. The delay watches _cts, so Close stops the wait.
+        /// Polls about every 9 seconds. The delay watches _cts, so Close stops the wait and the
+        /// loop. A failed check is logged and tried again at the next poll.
         /// </summary>
         public static async void Update()
         {
             //keep on checking for an update.
-            while (true)
+            while (!_cts.IsCancellationRequested)
             {
-                await _updater.GetRemoteVersionsAsync();
-                UpdateVersion();
-
-                // Without a validated licence acceptance the launcher closes.
-                if (await _eulaValidation.CheckValidatedEulaAsync())
+                try
                 {
-                    if (_updater.Ready())
-                        await CheckUpdates();
-                }
-                else
-                    Close();
+                    await _updater.GetRemoteVersionsAsync();
+                    UpdateVersion();
 
-                await CheckServerStatus();
-                await Task.Delay(9000, _cts.Token);
+                    // Without a validated licence acceptance the launcher closes.
+                    if (await _eulaValidation.CheckValidatedEulaAsync())
+                    {
+                        if (_updater.Ready())
+                            await CheckUpdates();
+                    }
+                    else
+                        Close();
+
+                    await CheckServerStatus();
+                    await Task.Delay(9000, _cts.Token);
+                }
+                catch (Exception e)
+                {
+                    if (!_cts.IsCancellationRequested)
+                    {
+                        Logging.WriteLine($"Update check failed: {e}");
+                        await Task.Delay(9000);
+                    }
+                }
             }
         }
 

@@ -115,6 +115,8 @@ namespace WELLELIN.Classes
                         }
                     } catch { // This check only works in admin mode: count the process
                         processCount++;
+                    } finally {
+                        process.Dispose();
                     }
                 }
 

@@ -396,6 +396,12 @@ namespace WELLELIN
             return val ? "true" : "false";
         }
 
+        // Internal function to build a valid Javascript string literal, quotes included
+        private string ToJS(string val)
+        {
+            return Newtonsoft.Json.JsonConvert.ToString(val);
+        }
+
         // Set the latest server status of the game
         public void SetServerStatus(ServerStatus status)
         {
@@ -412,7 +418,7 @@ namespace WELLELIN
         // Set the footer status message
         public void SetMessage(string message, bool isError = false)
         {
-            ExecuteScriptAsync($"setMessage('{message}', {ToJS(isError)})");
+            ExecuteScriptAsync($"setMessage({ToJS(message)}, {ToJS(isError)})");
         }
 
         // Set the footer error status message
@@ -502,7 +508,7 @@ namespace WELLELIN
                 }
 
                 var value = Launcher.GetOption(option);
-                var cmd = $"addOption({(int)option}, \"{name}\", {ToJS(value)})";
+                var cmd = $"addOption({(int)option}, {ToJS(name)}, {ToJS(value)})";
                 ExecuteScriptAsync(cmd);
             }
         }
@@ -517,7 +523,7 @@ namespace WELLELIN
                 serverStatusString = serverStatusString.Replace(Localization.SERVER, Localization.SERVER_PTS);
             }
 
-            ExecuteScriptAsync($"setServerStatus({(int)_serverStatus}, '{serverStatusString}')");
+            ExecuteScriptAsync($"setServerStatus({(int)_serverStatus}, {ToJS(serverStatusString)})");
         }
 
         // Localize the idle status message
@@ -563,7 +569,7 @@ namespace WELLELIN
             var component = Languages.LocalizeUpdateComponent(_updateProgress.Component);
             int progressPercent = _updateProgress.ProgressPercent.Value;
             SetTaskbarProgression(progressPercent);
-            ExecuteScriptAsync($"setStatusUpdating('{status} {component}', {progressPercent})");
+            ExecuteScriptAsync($"setStatusUpdating({ToJS($"{status} {component}")}, {progressPercent})");
         }
 
         public void LocalizeDownloadProgress()
@@ -576,7 +582,7 @@ namespace WELLELIN
             string totalBytes = Numbers.FormatBytes(progressDownload.TotalBytes, sizeFormat);
             string percentProgress = Numbers.FormatDownloadSpeed(progressDownload.BytesPerSecond);
             SetTaskbarProgression((int)progressDownload.Percent);
-            ExecuteScriptAsync($"setStatusUpdating('{status} {component}', {progressDownload.Percent}, '{progressBytes}', '{totalBytes}', '{percentProgress}')");
+            ExecuteScriptAsync($"setStatusUpdating({ToJS($"{status} {component}")}, {progressDownload.Percent}, {ToJS(progressBytes)}, {ToJS(totalBytes)}, {ToJS(percentProgress)})");
         }
 
         // Localize the playable server ready message
@@ -584,7 +590,7 @@ namespace WELLELIN
         {
             if (_gameReady == true)
             {
-                ExecuteScriptAsync($"setStatusPlay('{Localization.PLAY}')");
+                ExecuteScriptAsync($"setStatusPlay({ToJS(Localization.PLAY)})");
             }
         }
 
@@ -597,19 +603,19 @@ namespace WELLELIN
         // Set status message to a waiting state
         public void SetStatusWait(string title)
         {
-            ExecuteScriptAsync($"setStatusUpdating('{title}', 0)");
+            ExecuteScriptAsync($"setStatusUpdating({ToJS(title)}, 0)");
         }
 
         // Set status message to a playable state
         public void SetStatusPlay(string title)
         {
-            ExecuteScriptAsync($"setStatusPlay('{title}')");
+            ExecuteScriptAsync($"setStatusPlay({ToJS(title)})");
         }
 
         // Set status message to an update progress state
         public void SetStatusUpdate(string title, string total)
         {
-            ExecuteScriptAsync($"setStatusUpdate('{title}', '{total}')");
+            ExecuteScriptAsync($"setStatusUpdate({ToJS(title)}, {ToJS(total)})");
         }
 
         // Hide the support link
@@ -621,7 +627,7 @@ namespace WELLELIN
         // Localize a given selector
         private void Localize(string selector, string text)
         {
-            ExecuteScriptAsync($"localizeElement('{selector}', \"{text}\")");
+            ExecuteScriptAsync($"localizeElement('{selector}', {ToJS(text)})");
         }
 
         // Set update version
