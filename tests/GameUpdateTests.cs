@@ -69,6 +69,52 @@ namespace WELLELIN.Tests
         }
 
         [Fact]
+        public void StandaloneRunsStopWhenTheGameStepKeepsFailing()
+        {
+            Release.PublishGame("1.0", "hash10", GameFiles);
+            Release.PutS3("client/windows/hash10/Dual.zip.sha1", "0000000000000000000000000000000000000000  Dual.zip");
+            var sha1Request = $"GET /{Embed.AWSBucket}/client/windows/hash10/Dual.zip.sha1";
+
+            foreach (Action run in new Action[] { new VersionManager(VersionManager.ProcessType.Standalone).RunStandalone, new UpdateMainProcess(UpdateMainProcess.ProcessType.Standalone).RunStandalone })
+            {
+                var checks = Release.Server.Requests.Count(r => r == sha1Request);
+                Assert.True(Task.Run(run).Wait(TimeSpan.FromSeconds(30)));
+                Assert.Equal(checks + 1, Release.Server.Requests.Count(r => r == sha1Request));
+            }
+        }
+
+        [Fact]
+        public async Task ANewHashcommitOfTheInstalledVersionIsAnUpdate()
+        {
+            Install("1.0", "hash10", "Bin/Dual.exe");
+            Release.PublishGame("1.0", "hash11", GameFiles);
+            var versionManager = new VersionManager(VersionManager.ProcessType.Standalone);
+            await versionManager.GetRemoteVersionsAsync();
+            var engine = new UpdateMainProcess(UpdateMainProcess.ProcessType.Standalone);
+            await engine.GetRemoteVersionsAsync();
+
+            Assert.False(versionManager.IsGameUpToDate());
+            Assert.False(engine.IsGameUpToDate());
+        }
+
+        [Fact]
+        public async Task FullUpdateKeepsTheLuaFilesWhenTheyCannotBeSaved()
+        {
+            Install("0.9", "hash09", "data/lua/mine.lua", "data/lua/custom/other.lua");
+            Release.PublishGame("1.0", "hash10", GameFiles);
+            var engine = new UpdateMainProcess(UpdateMainProcess.ProcessType.Standalone);
+            await engine.GetRemoteVersionsAsync();
+
+            using (new FileStream(Game("data/lua/mine.lua"), FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Assert.Equal(UpdateFlow.Done, await engine.DoUpdate(UpdateStep.UpdateGame, CancellationToken.None));
+            }
+
+            Assert.Equal("data/lua/custom/other.lua", File.ReadAllText(Game("data/lua/custom/other.lua")));
+            Assert.Equal("game binary", File.ReadAllText(Game("Bin/Dual.exe")));
+        }
+
+        [Fact]
         public async Task WrongChecksumEndsTheGameStepAndCleansTheArchives()
         {
             Release.PublishGame("1.0", "hash10", GameFiles);
@@ -104,17 +150,40 @@ namespace WELLELIN.Tests
         }
 
         [Fact]
-        public async Task PartialDownloadIsResumedWithARangeAndPassesItsChecksum()
+        public async Task PartialDownloadSurvivesACancelAndIsResumedWithARange()
         {
             var archive = Enumerable.Range(0, 300000).Select(i => (byte)(i * 7)).ToArray();
             var url = Release.PublishArchive("resume/Dual.zip", archive, "resume/Dual.zip.sha1");
-            var path = Path.Combine(Release.Root, "partial.zip");
+            Directory.CreateDirectory(Consts.TempFolder());
+            var path = Path.Combine(Consts.TempFolder(), "partial.zip");
             File.WriteAllBytes(path, archive.Take(100000).ToArray());
+            var updater = new Classes.Updater();
 
-            await new Classes.Updater().DownloadAndCheckArchiveAsync(url, path, "resume/Dual.zip.sha1", CancellationToken.None);
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => updater.DownloadAndCheckArchiveAsync(url, path, "resume/Dual.zip.sha1", new CancellationToken(true)));
+            Assert.Equal(100000, new FileInfo(path).Length);
+            Assert.Equal(archive.Length, await updater.GetArchiveSizeAsync(url));
+
+            await updater.DownloadAndCheckArchiveAsync(url, path, "resume/Dual.zip.sha1", CancellationToken.None);
 
             Assert.Equal(archive, File.ReadAllBytes(path));
             Assert.Contains("GET /cdn/resume/Dual.zip bytes=100000-300000", Release.Server.Requests);
+        }
+
+        [Fact]
+        public void DownloadSpeedIsMeasuredSinceTheLastMeasure()
+        {
+            var progress = new DownloadProgress(0, 1000);
+            Thread.Sleep(1500);
+            progress.SetProgress(600, 1000);
+            Assert.Equal(60, progress.Stats.Percent);
+            Assert.InRange(progress.Stats.BytesPerSecond, 250, 400);
+
+            Thread.Sleep(400);
+            progress.SetProgress(100, 1000);
+            Thread.Sleep(700);
+            progress.SetProgress(100, 1000);
+            Assert.Equal(80, progress.Stats.Percent);
+            Assert.InRange(progress.Stats.BytesPerSecond, 120, 182);
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -36,6 +37,27 @@ namespace WELLELIN.Tests
             {
                 Consts.ForceUpdateGameTo = null;
                 Consts.ForceUpdateLauncherTo = null;
+            }
+        }
+
+        [Fact]
+        public async Task AFailedFetchIsReportedEvenWithAForcedVersion()
+        {
+            Release.PublishLauncher();
+            Release.PutS3("client/windows/prod.json", "<?xml version=\"1.0\"?><Error>NoSuchKey</Error>");
+            Release.PutS3("client/windows/versions.json", "{\"prod\": {\"0.9\": {\"date\": \"2026-01-01\", \"hash\": \"hash09\"}}}");
+            Consts.ForceUpdateGameTo = "0.9";
+            try
+            {
+                var errors = new List<string>();
+                await new VersionManager(VersionManager.ProcessType.Launcher, onException: (e, m) => errors.Add(m)).GetRemoteVersionsAsync();
+                await new UpdateMainProcess(UpdateMainProcess.ProcessType.Launcher, s => { }, (e, m) => errors.Add(m), m => { }).GetRemoteVersionsAsync();
+
+                Assert.Equal(new[] { Localization.ERROR_REACH_SERVER, Localization.ERROR_REACH_SERVER }, errors);
+            }
+            finally
+            {
+                Consts.ForceUpdateGameTo = null;
             }
         }
 

@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using WELLELIN.Controllers;
@@ -39,6 +43,15 @@ namespace WELLELIN.Tests
 
             Release.Put("status", "{\"services\": ");
             Assert.Null(await _engine.GetServerStatusAsync());
+
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            var engine = new UpdateMainProcess(UpdateMainProcess.ProcessType.Launcher, s => { }, (e, m) => { }, m => { });
+            var statusClient = (HttpClient)typeof(ServerInterface).GetField("_httpStatus", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(engine.GetServerInterface());
+            statusClient.Timeout = TimeSpan.FromSeconds(1);
+            Settings.Default.ServerStatusUrl = $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/status";
+            Assert.Null(await engine.GetServerStatusAsync());
+            silent.Stop();
         }
 
         [Fact]

@@ -129,7 +129,8 @@ namespace WELLELIN.Classes
                 _onException(exception, Localization.ERROR_REACH_SERVER);
             }
 
-            if (!string.IsNullOrEmpty(Consts.ForceUpdateLauncherTo))
+            // A forced version is built on the fetched one, so it is skipped when the fetch failed.
+            if (!string.IsNullOrEmpty(Consts.ForceUpdateLauncherTo) && versionsLauncher != null)
             {
                 _versionsLauncher = await _updater.CreateApiLauncherFromVersionAsync(versionsLauncher, Consts.ForceUpdateLauncherTo);
             }
@@ -138,7 +139,7 @@ namespace WELLELIN.Classes
                 _versionsLauncher = versionsLauncher;
             }
 
-            if (!string.IsNullOrEmpty(Consts.ForceUpdateGameTo))
+            if (!string.IsNullOrEmpty(Consts.ForceUpdateGameTo) && versionsGame != null)
             {
                 _versionsGame = await _updater.CreateApiGameFromVersionAsync(versionsGame, Consts.ForceUpdateGameTo);
             } else
@@ -784,7 +785,7 @@ namespace WELLELIN.Classes
             var gameSha1 = GetGameSha1();
 
             // Les versions qui ne sont pas dans les patch utilisent l'ancien format: major.minor.date
-            return gameVersion == _versionsGame.GameVersion;
+            return gameVersion == _versionsGame.GameVersion && gameSha1 == _versionsGame.GameHashcommit;
         }
 
 
@@ -853,11 +854,12 @@ namespace WELLELIN.Classes
             args.Add("--daemon");
 
             // Clone existing arguments for consistency in binary loading flags like "--binary-hotswap-unsafe"
-            args.AddRange(Environment.GetCommandLineArgs());
+            // The first one is this program's path, which is not an argument.
+            args.AddRange(Environment.GetCommandLineArgs().Skip(1));
 
             var startInfo = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName)
             {
-                Arguments = string.Join(" ", args),
+                Arguments = string.Join(" ", args.Select(arg => $"\"{arg}\"")),
                 UseShellExecute = true,
                 Verb = "runas"
             };
@@ -924,6 +926,11 @@ namespace WELLELIN.Classes
                 // The elevated process only accepts this program's own message types
                 bf.Binder = new OwnTypesBinder();
             }
+            else
+            {
+                // The other side reads status and error messages, with their primitive fields, as the window does
+                bf.Binder = new AsynProcessInterface.UpdateMessageBinder();
+            }
             return bf.Deserialize(_updaterPipeRead);
         }
 
@@ -947,10 +954,12 @@ namespace WELLELIN.Classes
         public void SendMessageObject(object message)
         {
             var bf = new BinaryFormatter();
-            _updaterPipeWrite = CreateClient(_processType);
-            _updaterPipeWrite.Connect();
-            bf.Serialize(_updaterPipeWrite, message);
-            _updaterPipeWrite.Dispose();
+            using (_updaterPipeWrite = CreateClient(_processType))
+            {
+                // Throws a TimeoutException when the other process is gone, instead of waiting forever.
+                _updaterPipeWrite.Connect(5000);
+                bf.Serialize(_updaterPipeWrite, message);
+            }
         }
 
         /// <summary>
@@ -1126,9 +1135,18 @@ namespace WELLELIN.Classes
             }
 
             var killMessage = new UpdateKillMessage();
-            SendMessage(UpdateMessageType.Kill, killMessage);
+            try
+            {
+                SendMessage(UpdateMessageType.Kill, killMessage);
+            }
+            catch (TimeoutException e)
+            {
+                Logging.WriteLine($"Updater process did not take the Kill message: {e}");
+            }
 
             await WaitForExitAsync(_updaterProcess, cancellationToken);
+            // The next step that needs rights starts a new elevated process.
+            _updaterProcess = null;
 
             return UpdateFlow.Pursue;
         }
@@ -1309,6 +1327,8 @@ namespace WELLELIN.Classes
 
             GetRemoteVersionsAsync().Wait();
 
+            // A step that is still needed after its run is not run again.
+            var lastStep = UpdateStep.Ready;
             while (true)
             {
                 var updateStep = CheckNeedUpdateStep();
@@ -1316,6 +1336,12 @@ namespace WELLELIN.Classes
                 {
                     break;
                 }
+                if (updateStep == lastStep)
+                {
+                    Logging.WriteLine($"Update step {updateStep} is still needed after its run, stopping");
+                    break;
+                }
+                lastStep = updateStep;
                 DoUpdate(updateStep, cancellationToken).Wait();
             }
 

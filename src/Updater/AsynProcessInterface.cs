@@ -55,10 +55,12 @@ namespace WELLELIN.Updater
         public void SendMessageObject(object message)
         {
             var formatter = new BinaryFormatter();
-            _updaterPipeWrite = CreateClient();
-            _updaterPipeWrite.Connect();
-            formatter.Serialize(_updaterPipeWrite, message);
-            _updaterPipeWrite.Dispose();
+            using (_updaterPipeWrite = CreateClient())
+            {
+                // Throws a TimeoutException when the other process is gone, instead of waiting forever.
+                _updaterPipeWrite.Connect(5000);
+                formatter.Serialize(_updaterPipeWrite, message);
+            }
         }
 
         public Dictionary<UpdateMessageType, List<object>> PollMessages()
@@ -142,7 +144,7 @@ namespace WELLELIN.Updater
             };
         }
 
-        private sealed class UpdateMessageBinder : SerializationBinder
+        internal sealed class UpdateMessageBinder : SerializationBinder
         {
             public override Type BindToType(string assemblyName, string typeName)
             {

@@ -41,17 +41,17 @@ namespace WELLELIN.Updater
             var timeDelta = now - _lastUpdateTime;
             Stats.DownloadedBytes += byteReceived;
 
-            if (timeDelta.Milliseconds > 300)
+            if (timeDelta.TotalMilliseconds > 300)
             {
                 var bps = Stats.BytesPerSecond;
-                if (timeDelta.Seconds > 1)
+                if (timeDelta.TotalSeconds > 1)
                 {
-                    bps = Convert.ToInt64((Stats.DownloadedBytes - _lastBytesUpdate) / (timeDelta.Milliseconds * 0.001));
+                    bps = Convert.ToInt64((Stats.DownloadedBytes - _lastBytesUpdate) / timeDelta.TotalSeconds);
                     Stats.BytesPerSecond = bps;
                     _lastUpdateTime = now;
+                    _lastBytesUpdate = Stats.DownloadedBytes;
                 }
 
-                _lastBytesUpdate = Stats.DownloadedBytes;
                 Stats.Percent = Stats.DownloadedBytes * 100 / totalBytes;
             }
         }
@@ -134,13 +134,13 @@ namespace WELLELIN.Updater
                 return;
             }
 
-            var defaultRange = _httpClient.DefaultRequestHeaders.Range;
-            _httpClient.DefaultRequestHeaders.Range = new RangeHeaderValue(startingByte, totalBytes);
-
             var progress = new DownloadProgress(startingByte, totalBytes);
-            using (var response = await _httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
-            using (var remoteStream = await response.Content.ReadAsStreamAsync())
-            using (Stream localStream = new FileStream(filePath, FileMode.Append, FileAccess.Write, FileShare.None))
+            // The range goes with this request only, so that no later request of the shared client asks for a part.
+            using (var request = new HttpRequestMessage(HttpMethod.Get, url) { Headers = { Range = new RangeHeaderValue(startingByte, totalBytes) } })
+            using (var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead))
+            using (var remoteStream = await response.EnsureSuccessStatusCode().Content.ReadAsStreamAsync())
+            // A server that ignores the range sends the whole file, which replaces the partial one.
+            using (Stream localStream = new FileStream(filePath, response.StatusCode == HttpStatusCode.PartialContent ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None))
             {
                 var buffer = new byte[1048576];
                 var read = 0;
@@ -152,7 +152,8 @@ namespace WELLELIN.Updater
                     {
                         localStream.Dispose();
                         remoteStream.Dispose();
-                        break;
+                        // Ends the step with the partial file kept, so that the next try resumes it.
+                        cancellationToken.ThrowIfCancellationRequested();
                     }
 
                     progress.SetProgress(read, totalBytes);
@@ -168,8 +169,6 @@ namespace WELLELIN.Updater
                 localStream.Dispose();
                 remoteStream.Dispose();
             }
-
-            _httpClient.DefaultRequestHeaders.Range = defaultRange;
         }
 
         public async Task<bool> CheckArchiveAsync(string archivePath, string sha1SumKey, Action<int> onProgress)
@@ -254,15 +253,19 @@ namespace WELLELIN.Updater
                     Archive.TryDelete(excludedFile);
                 }
                 
-                if (Directory.Exists(directory) && Directory.GetFiles(directory).Length > 0)
+                if (Directory.Exists(directory) && Directory.GetFiles(directory, "*", SearchOption.AllDirectories).Length > 0)
                 {
                     tmpBackupPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-                    Archive.CopyFolder(directory, tmpBackupPath);
+                    if (!Archive.CopyFolder(directory, tmpBackupPath))
+                    {
+                        throw new IOException($"Could not copy {directory} to {tmpBackupPath}");
+                    }
                 }
             }
             catch (Exception e)
             {
                 Logging.WriteLine($"Failed to backup Lua directory ({directory}) : {e}");
+                return null;
             }
 
             return tmpBackupPath;
@@ -285,6 +288,11 @@ namespace WELLELIN.Updater
             {
                 var luaDirectory = gameDirectory + @"data\lua";
                 var backupTempPath = BackupFiles(luaDirectory, new List<string>());
+                if (backupTempPath == null)
+                {
+                    // The game directory, and the user's lua files in it, stay when they could not be saved.
+                    return;
+                }
 
                 Logging.WriteLine("Cleaning up the Game directory (" + gameDirectory + ")");
                 Archive.TryDeleteDirectory(Consts.GameDirectory());

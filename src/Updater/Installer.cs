@@ -88,10 +88,10 @@ namespace WELLELIN.Updater
 
             Logging.WriteLine("Running DotNet Installer");
             this.OnProgress(UpdateComponent.DotNet, UpdateStatus.Installing);
-            int returnCode = await Common.WaitForExitAsync(
-                Process.Start(installerPath),
-                cancellationToken
-            );
+            using (Process installer = Process.Start(installerPath))
+            {
+                int returnCode = await Common.WaitForExitAsync(installer, cancellationToken);
+            }
 
             return UpdateFlow.Wait;
         }
@@ -114,10 +114,11 @@ namespace WELLELIN.Updater
 
             Logging.WriteLine("Running VC Redist installer");
             this.OnProgress(UpdateComponent.VCRedist, UpdateStatus.Installing);
-            int returnCode = await Common.WaitForExitAsync(
-                Process.Start(installerPath),
-                cancellationToken
-            );
+            int returnCode;
+            using (Process installer = Process.Start(installerPath))
+            {
+                returnCode = await Common.WaitForExitAsync(installer, cancellationToken);
+            }
             Logging.WriteLine($"VC Redist installer returned {returnCode}");
             this._vcRedistInstalled = returnCode == 0;
             return this._vcRedistInstalled ? UpdateFlow.Pursue : UpdateFlow.Error;
@@ -287,10 +288,10 @@ namespace WELLELIN.Updater
 
             Logging.WriteLine("Running Webview2 installer");
             OnProgress(UpdateComponent.Webview2, UpdateStatus.Installing, 50);
-            int returnCode = await Common.WaitForExitAsync(
-                Process.Start(installerPath),
-                cancellationToken
-            );
+            using (Process installer = Process.Start(installerPath))
+            {
+                int returnCode = await Common.WaitForExitAsync(installer, cancellationToken);
+            }
         }
 
         public async Task<UpdateFlow> UpdateGameDataAdminAsync(CancellationToken cancellationToken)
@@ -391,7 +392,8 @@ namespace WELLELIN.Updater
             }
             string sha1File = Common.GetGameSha1();
 
-            return gameVersion == this._remoteVersions.versionsGame.GameVersion;
+            return gameVersion == this._remoteVersions.versionsGame.GameVersion
+                && sha1File == this._remoteVersions.versionsGame.GameHashcommit;
         }
 
 

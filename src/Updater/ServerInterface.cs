@@ -50,7 +50,7 @@ namespace WELLELIN.Updater
                     return response.StatusCode == System.Net.HttpStatusCode.OK;
                 }
             }
-            catch (HttpRequestException ex)
+            catch (System.Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
             {
                 Logging.WriteLine($"Error while checking newsfeed availability\nError: {ex}");
                 return false;
@@ -83,7 +83,7 @@ namespace WELLELIN.Updater
                     }
                 }
             }
-            catch (HttpRequestException ex)
+            catch (System.Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
             {
                 Logging.WriteLine($"Error while fetching server status\nError: {ex}");
 
@@ -195,12 +195,13 @@ namespace WELLELIN.Updater
                 onException.Invoke(ex, Localization.ERROR_REACH_SERVER);
             }
 
-            if (!System.String.IsNullOrEmpty(Consts.ForceUpdateLauncherTo))
+            // A forced version is built on the fetched one, so it is skipped when the fetch failed.
+            if (!System.String.IsNullOrEmpty(Consts.ForceUpdateLauncherTo) && versions.versionsLauncher != null)
             {
                 versions.versionsLauncher = await CreateApiLauncherFromVersionAsync(versions.versionsLauncher, Consts.ForceUpdateLauncherTo);
             }
 
-            if (!System.String.IsNullOrEmpty(Consts.ForceUpdateGameTo))
+            if (!System.String.IsNullOrEmpty(Consts.ForceUpdateGameTo) && versions.versionsGame != null)
             {
                 versions.versionsGame = await CreateApiGameFromVersionAsync(versions.versionsGame, Consts.ForceUpdateGameTo);
             }

@@ -311,13 +311,13 @@ namespace WELLELIN.Updater
             _updateProcessInterface.Start();
             List<string> arguments = new List<string>();
             arguments.Add("--daemon");
-            // GetCommandLineArgs includes the executable path as its first entry, so the elevated
-            // copy receives "--daemon", then this program's path, then its own arguments, all
-            // joined with spaces and unquoted.
-            arguments.AddRange(Environment.GetCommandLineArgs());
+            // GetCommandLineArgs includes the executable path as its first entry, which is left
+            // out, so the elevated copy receives "--daemon", then this program's arguments, each
+            // quoted.
+            arguments.AddRange(Environment.GetCommandLineArgs().Skip(1));
             ProcessStartInfo processStartInfo = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName)
             {
-                Arguments = string.Join(" ", arguments),
+                Arguments = string.Join(" ", arguments.Select(argument => $"\"{argument}\"")),
                 UseShellExecute = true,
                 Verb = "runas"
             };
@@ -414,8 +414,8 @@ namespace WELLELIN.Updater
 
         public async Task<bool> InstallStep(UpdateStep step, CancellationToken cancellationToken)
         {
-            // The elevated process is started once, on the first step that needs it, and is reused
-            // by later steps.
+            // The elevated process is started on the first step that needs it, and is reused by
+            // later steps until InstallKill closes it.
             if (_updaterProcess == null)
             {
                 // Start the updater process if it's not already running
@@ -450,9 +450,18 @@ namespace WELLELIN.Updater
             }
 
             var killMessage = new UpdateKillMessage();
-            _updateProcessInterface.SendMessage<UpdateKillMessage>(UpdateMessageType.Kill, killMessage);
+            try
+            {
+                _updateProcessInterface.SendMessage<UpdateKillMessage>(UpdateMessageType.Kill, killMessage);
+            }
+            catch (TimeoutException e)
+            {
+                Logging.WriteLine($"Updater process did not take the Kill message: {e}");
+            }
 
             await Common.WaitForExitAsync(_updaterProcess, cancellationToken);
+            // The next step that needs rights starts a new elevated process.
+            _updaterProcess = null;
 
             return UpdateFlow.Pursue;
         }
@@ -619,14 +628,21 @@ namespace WELLELIN.Updater
 
             // Remote versions are fetched once, and every later up-to-date check relies on them.
             GetRemoteVersionsAsync().Wait();
-            // A step that keeps failing is picked again on the next pass, so this loop ends only
-            // when every check passes.
+            // A step that is still needed after its run is not run again: the loop ends when
+            // every check passes or when that happens.
+            UpdateStep lastStep = UpdateStep.Ready;
             while (true) {
                 UpdateStep step = CheckNeedUpdateStep();
                 if (step == UpdateStep.Ready)
                 {
                     break;
                 }
+                if (step == lastStep)
+                {
+                    Logging.WriteLine($"Update step {step} is still needed after its run, stopping");
+                    break;
+                }
+                lastStep = step;
                 
                 DoUpdate(step, cancellationToken).Wait();
             }
