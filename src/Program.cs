@@ -134,7 +134,7 @@ namespace WELLELIN
             }
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName)
             {
-                Arguments = string.Join(" ", argsAsList.Select(arg => $"\"{arg}\""))
+                Arguments = Processes.JoinArguments(argsAsList)
             });
 
             Application.Current?.Shutdown();

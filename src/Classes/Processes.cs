@@ -1,7 +1,9 @@
 using System;
 using System.CodeDom;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -91,6 +93,13 @@ namespace WELLELIN.Classes
             return Path.GetFullPath(path)
                        .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
                        .ToUpperInvariant();
+        }
+
+        /// <summary>
+        /// Joins arguments into one command line, each quoted so that one with spaces stays whole.
+        /// </summary>
+        public static string JoinArguments(IEnumerable<string> arguments) {
+            return string.Join(" ", arguments.Select(argument => $"\"{argument}\""));
         }
 
         /// <summary>

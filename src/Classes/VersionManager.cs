@@ -859,7 +859,7 @@ namespace WELLELIN.Classes
 
             var startInfo = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName)
             {
-                Arguments = string.Join(" ", args.Select(arg => $"\"{arg}\"")),
+                Arguments = Processes.JoinArguments(args),
                 UseShellExecute = true,
                 Verb = "runas"
             };

@@ -317,7 +317,7 @@ namespace WELLELIN.Updater
             arguments.AddRange(Environment.GetCommandLineArgs().Skip(1));
             ProcessStartInfo processStartInfo = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName)
             {
-                Arguments = string.Join(" ", arguments.Select(argument => $"\"{argument}\"")),
+                Arguments = Processes.JoinArguments(arguments),
                 UseShellExecute = true,
                 Verb = "runas"
             };
