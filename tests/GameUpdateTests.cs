@@ -47,6 +47,8 @@ namespace WELLELIN.Tests
         public void StandaloneUpdateInstallsTheGameAndTheAntiCheat()
         {
             Release.PublishGame("1.0", "hash10", GameFiles);
+            // As the --update mode does, whatever language an earlier test left.
+            Languages.ChangeLanguage("en-US");
             var log = new StringWriter();
             var console = Console.Out;
             Console.SetOut(log);
