@@ -136,7 +136,7 @@ namespace WELLELIN
     }
 
     /// <summary>
-    /// Inside namespace NQ, this name hides System.Version.
+    /// Inside namespace WELLELIN, this name hides System.Version.
     /// </summary>
     [DataContract]
     public class Version

@@ -231,16 +231,16 @@ namespace WELLELIN.Classes
 
         public static async Task CheckServerStatus()
         {
-            var innerApiServerStatus = await _updater.GetServerStatusAsync();
+            var serverStatus = await _updater.GetServerStatusAsync();
 
-            if (innerApiServerStatus != null)
+            if (serverStatus != null)
             {
                 // The first service's status is the fallback when no name matches. This needs at
                 // least one service. When several match, the last one wins.
-                var status = innerApiServerStatus.Services[0].Status;
+                var status = serverStatus.Services[0].Status;
                 var serviceStatusToCheck = Consts.IsPTU ? "PTS" : "Game";
 
-                foreach (ApiServiceStatus apiServiceStatus in innerApiServerStatus.Services)
+                foreach (ApiServiceStatus apiServiceStatus in serverStatus.Services)
                 {
                     if(apiServiceStatus.Name == serviceStatusToCheck)
                         status = apiServiceStatus.Status;

@@ -1151,7 +1151,7 @@ namespace WELLELIN.Classes
             return UpdateFlow.Pursue;
         }
 
-        public async Task<UpdateFlow> DoUpdateStep(UpdateStep step, Func<CancellationToken, Task<UpdateFlow>> Func, CancellationToken cancellationToken)
+        public async Task<UpdateFlow> DoUpdateStep(UpdateStep step, Func<CancellationToken, Task<UpdateFlow>> updateStepFunc, CancellationToken cancellationToken)
         {
             Func<string> getError = () =>
             {
@@ -1160,7 +1160,7 @@ namespace WELLELIN.Classes
 
             try
             {
-                var result = await Func(cancellationToken);
+                var result = await updateStepFunc(cancellationToken);
                 if (result == UpdateFlow.Error)
                 {
                     _onError(getError());
@@ -1252,32 +1252,32 @@ namespace WELLELIN.Classes
 
             _updateStep = step;
 
-            Func<CancellationToken, Task<UpdateFlow>> Func = null;
+            Func<CancellationToken, Task<UpdateFlow>> updateStepFunc = null;
 
             if (step == UpdateStep.UpdateDotNet)
             {
-                Func = async (ct) =>
+                updateStepFunc = async (ct) =>
                 {
                     return await UpdateDotNetAsync(ct);
                 };
             }
             else if (step == UpdateStep.UpdateVCRedist)
             {
-                Func = async (ct) =>
+                updateStepFunc = async (ct) =>
                 {
                     return await UpdateVCRedistAsync(ct);
                 };
             }
             else if (step == UpdateStep.UpdateLauncher)
             {
-                Func = async (ct) =>
+                updateStepFunc = async (ct) =>
                 {
                     return await UpdateLauncherAsync(ct);
                 };
             }
             else if (step == UpdateStep.UpdateGame)
             {
-                Func = async (ct) =>
+                updateStepFunc = async (ct) =>
                 {
                     return await UpdateGameAsync(ct);
                 };
@@ -1288,7 +1288,7 @@ namespace WELLELIN.Classes
                 return UpdateFlow.Pursue;
             }
 
-            var result = await DoUpdateStep(step, Func, cancellationToken);
+            var result = await DoUpdateStep(step, updateStepFunc, cancellationToken);
 
             if (result == UpdateFlow.Pursue)
             {
@@ -1360,26 +1360,26 @@ namespace WELLELIN.Classes
 
             Logging.WriteLine($"Daemon received Start message, starting update step {message.UpdateStep}");
 
-            Func<CancellationToken, Task<UpdateFlow>> Func = null;
+            Func<CancellationToken, Task<UpdateFlow>> updateStepFunc = null;
 
             if (message.UpdateStep == UpdateStep.UpdateDotNet)
             {
-                Func = UpdateDotNetAdminAsync;
+                updateStepFunc = UpdateDotNetAdminAsync;
             }
             else if (message.UpdateStep == UpdateStep.UpdateVCRedist)
             {
-                Func = UpdateVCRedistAdminAsync;
+                updateStepFunc = UpdateVCRedistAdminAsync;
             }
             else if (message.UpdateStep == UpdateStep.UpdateLauncher)
             {
-                Func = UpdateLauncherAdminAsync;
+                updateStepFunc = UpdateLauncherAdminAsync;
             }
             else if (message.UpdateStep == UpdateStep.UpdateGame)
             {
-                Func = UpdateGameAdminAsync;
+                updateStepFunc = UpdateGameAdminAsync;
             }
 
-            DoUpdateStep(message.UpdateStep, Func, cancellationToken).ContinueWith(task =>
+            DoUpdateStep(message.UpdateStep, updateStepFunc, cancellationToken).ContinueWith(task =>
             {
                 int returnCode = task.Result != UpdateFlow.Error ? 0 : 1;
                 Logging.WriteLine($"Daemon completed update step {message.UpdateStep} with return code {returnCode}");

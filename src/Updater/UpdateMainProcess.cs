@@ -466,15 +466,15 @@ namespace WELLELIN.Updater
             return UpdateFlow.Pursue;
         }
 
-        public async Task<UpdateFlow> DoUpdateStep(UpdateStep step, Func<CancellationToken, Task<UpdateFlow>> Func, CancellationToken cancellationToken)
+        public async Task<UpdateFlow> DoUpdateStep(UpdateStep step, Func<CancellationToken, Task<UpdateFlow>> updateStepFunc, CancellationToken cancellationToken)
         {
             // Built lazily, so the localized text is formatted only when an error is actually
             // reported.
             Func<string> getError = () => $"{Localization.MESSAGE_COULD_NOT_UPDATE}: {Languages.LocalizeUpdateStepComponent(step)}";
             try
             {
-                // Assume that Func is handling errors internally
-                var ret = await Func(cancellationToken);
+                // Assume that updateStepFunc is handling errors internally
+                var ret = await updateStepFunc(cancellationToken);
                 if (ret == UpdateFlow.Error)
                 {
                     // An Error result returned without an exception is still reported to the user.
@@ -567,33 +567,33 @@ namespace WELLELIN.Updater
             // after Error or Wait.
             _updateStep = step;
 
-            Func<CancellationToken, Task<UpdateFlow>> HandlingFunc = null;
+            Func<CancellationToken, Task<UpdateFlow>> updateStepFunc = null;
             if (step == UpdateStep.UpdateDotNet)
             {
-                HandlingFunc = async ct => await UpdateDotNetAsync(ct);
+                updateStepFunc = async ct => await UpdateDotNetAsync(ct);
             }
             if (step == UpdateStep.UpdateVCRedist)
             {
-                HandlingFunc = async ct => await UpdateVCRedistAsync(ct);
+                updateStepFunc = async ct => await UpdateVCRedistAsync(ct);
             }
             if (step == UpdateStep.UpdateLauncher)
             {
-                HandlingFunc = async ct => await UpdateLauncherAsync(ct);
+                updateStepFunc = async ct => await UpdateLauncherAsync(ct);
             }
 
             if (step == UpdateStep.UpdateGame)
             {
-                HandlingFunc = async ct => await UpdateGameAsync(ct);
+                updateStepFunc = async ct => await UpdateGameAsync(ct);
             }
 
-            if (HandlingFunc == null)
+            if (updateStepFunc == null)
             {
                 // should never happen
                 Logging.WriteLine($"WHAT {step}");
                 return UpdateFlow.Pursue;
             }
 
-            UpdateFlow result = await DoUpdateStep(step, HandlingFunc, cancellationToken);
+            UpdateFlow result = await DoUpdateStep(step, updateStepFunc, cancellationToken);
 
             if (result == UpdateFlow.Pursue)
             {

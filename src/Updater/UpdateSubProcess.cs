@@ -31,19 +31,19 @@ namespace WELLELIN.Updater
             this._mainProcessInterface = new AsynProcessInterface(false);
         }
 
-        public async Task<UpdateFlow> DoUpdateStep(UpdateStep step, Func<CancellationToken, Task<UpdateFlow>> Func, CancellationToken cancellationToken)
+        public async Task<UpdateFlow> DoUpdateStep(UpdateStep step, Func<CancellationToken, Task<UpdateFlow>> updateStepFunc, CancellationToken cancellationToken)
         {
             Func<string> getError = () => Localization.MESSAGE_COULD_NOT_UPDATE + ": " + Languages.LocalizeUpdateStepComponent(step);
 
             try
             {
-                UpdateFlow ct = await Func(cancellationToken);
-                if (ct == UpdateFlow.Error)
+                UpdateFlow flow = await updateStepFunc(cancellationToken);
+                if (flow == UpdateFlow.Error)
                 {
                     this._onError(getError());
                 }
 
-                return ct;
+                return flow;
             } catch(BusinessException e)
             {
                 this._onException(e, e.Message);
@@ -143,38 +143,38 @@ namespace WELLELIN.Updater
             CancellationToken cancellationToken = this._updateStepToken.Token;
             Logging.WriteLine($"Daemon received Start message, starting update step {message.UpdateStep}");
 
-            Func<CancellationToken, Task<UpdateFlow>> updateStepFonc = null;
+            Func<CancellationToken, Task<UpdateFlow>> updateStepFunc = null;
 
             if (message.UpdateStep == UpdateStep.UpdateDotNet)
             {
-                updateStepFonc = this._updateSteps.UpdateDotNetAdminAsync;
+                updateStepFunc = this._updateSteps.UpdateDotNetAdminAsync;
             }
 
             if (message.UpdateStep == UpdateStep.UpdateVCRedist)
             {
-                updateStepFonc = this._updateSteps.UpdateVCRedistAdminAsync;
+                updateStepFunc = this._updateSteps.UpdateVCRedistAdminAsync;
             }
 
             if (message.UpdateStep == UpdateStep.UpdateLauncher)
             {
-                updateStepFonc = this._updateSteps.UpdateLauncherAdminAsync;
+                updateStepFunc = this._updateSteps.UpdateLauncherAdminAsync;
             }
 
             if (message.UpdateStep == UpdateStep.UpdateGame)
             {
-                updateStepFonc = this._updateSteps.UpdateGameAdminAsync;
+                updateStepFunc = this._updateSteps.UpdateGameAdminAsync;
             }
 
-            this.DoUpdateStep(message.UpdateStep, updateStepFonc, cancellationToken).ContinueWith(task =>
+            this.DoUpdateStep(message.UpdateStep, updateStepFunc, cancellationToken).ContinueWith(task =>
             {
                 int returnCode = task.Result == UpdateFlow.Error ? 1 : 0;
                 Logging.WriteLine($"Daemon completed update step {message.UpdateStep} with return code {returnCode}");
-                var epicMessage = new UpdateDoneMessage
+                var doneMessage = new UpdateDoneMessage
                 {
                     UpdateStep = message.UpdateStep,
                     ReturnCode = returnCode,
                 };
-                this._mainProcessInterface.PostMessage(UpdateMessageType.Done, epicMessage);
+                this._mainProcessInterface.PostMessage(UpdateMessageType.Done, doneMessage);
             });
 
         }

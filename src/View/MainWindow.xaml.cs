@@ -580,9 +580,9 @@ namespace WELLELIN
             var sizeFormat = Numbers.GetSizeFormat(progressDownload.TotalBytes);
             string progressBytes = Numbers.FormatBytes(progressDownload.DownloadedBytes, sizeFormat, false);
             string totalBytes = Numbers.FormatBytes(progressDownload.TotalBytes, sizeFormat);
-            string percentProgress = Numbers.FormatDownloadSpeed(progressDownload.BytesPerSecond);
+            string downloadSpeed = Numbers.FormatDownloadSpeed(progressDownload.BytesPerSecond);
             SetTaskbarProgression((int)progressDownload.Percent);
-            ExecuteScriptAsync($"setStatusUpdating({ToJS($"{status} {component}")}, {progressDownload.Percent}, {ToJS(progressBytes)}, {ToJS(totalBytes)}, {ToJS(percentProgress)})");
+            ExecuteScriptAsync($"setStatusUpdating({ToJS($"{status} {component}")}, {progressDownload.Percent}, {ToJS(progressBytes)}, {ToJS(totalBytes)}, {ToJS(downloadSpeed)})");
         }
 
         // Localize the playable server ready message
