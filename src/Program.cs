@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows;
 
 namespace WELLELIN
@@ -34,11 +33,6 @@ namespace WELLELIN
             }
 
             Languages.ChangeLanguage(WELLELIN.Properties.Settings.Default.Language);
-            string informationalVersion = (Assembly.GetEntryAssembly().GetCustomAttribute(typeof(AssemblyInformationalVersionAttribute)) as AssemblyInformationalVersionAttribute)?.InformationalVersion;
-            string lversion = Embed.LauncherVersion;
-
-            string commit = Embed.LauncherHashcommit;
-
             string type = Consts.IsElevated() ? " (ADMIN)" : "";
             string mode = "";
 
@@ -46,7 +40,7 @@ namespace WELLELIN
             Launcher.ParseArguments(args);
             Consts.SetupConsts();
 
-            Logging.WriteLine("Dual-Launcher " + type + " - " + lversion + " " + mode + " (rev " + commit + ")");
+            Logging.WriteLine("Dual-Launcher " + type + " - " + Embed.LauncherVersion + " " + mode + " (rev " + Embed.LauncherHashcommit + ")");
             try
             {
                 Init();
@@ -56,7 +50,6 @@ namespace WELLELIN
                 Logging.WriteLine(string.Format("Uncaught Error: {0}", ex));
                 Console.ReadLine();
             }
-            ;
         }
 
         public static void InitOutput(bool isRelaunch, bool isDaemon = false)

@@ -79,13 +79,12 @@ public class AntiCheat
     var bit64 = Environment.Is64BitProcess;
     var file = "updater.x64.equ8.dll";
     var dllPath = Path.Combine((customDir ?? Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)), file);
-    var initResult = equ8.updater.equ8_ud_err.cant_bootstrap;
 
     Logging.WriteLine(string.Format("Loading EQU8 SDK .dll from {0} (x64={1})", dllPath, bit64));
 
     // A load failure throws, while a later require_admin result returns normally. Callers must
     // handle both.
-    initResult = equ8.updater.load(dllPath);
+    var initResult = equ8.updater.load(dllPath);
     if (initResult != equ8.updater.equ8_ud_err.success)
     {
       var errMsg = string.Format("ERROR: Failed to load update DLL from {0} ({1})", dllPath, initResult);

@@ -60,14 +60,13 @@ public class HardwareTest
             }
         }
 
-        var video = videoCardTotal;
-        _vramAmount = video;
+        _vramAmount = videoCardTotal;
 
-        if (video < min)
+        if (videoCardTotal < min)
         {
             return HWState.ERROR;
         }
-        else if (video < recommended)
+        else if (videoCardTotal < recommended)
         {
             return HWState.WARNING;
         }

@@ -743,8 +743,7 @@ namespace WELLELIN.Classes
             var versionFilePath = Consts.GameSha1Filepath();
             if (File.Exists(versionFilePath))
             {
-                var version = File.ReadAllText(versionFilePath).Trim();
-                return version;
+                return File.ReadAllText(versionFilePath).Trim();
             }
             return null;
         }
@@ -758,8 +757,7 @@ namespace WELLELIN.Classes
             var versionFilePath = Consts.GameVersionFilepath();
             if (File.Exists(versionFilePath))
             {
-                var version = File.ReadAllText(versionFilePath).Trim();
-                return version;
+                return File.ReadAllText(versionFilePath).Trim();
             }
             return null;
         }
@@ -1202,7 +1200,7 @@ namespace WELLELIN.Classes
                 {
                     Step = step,
                     Size = (ulong)await _updater.GetArchiveSizeAsync(version.Url)
-                }; ;
+                };
             }
 
             return null;

@@ -18,23 +18,22 @@ namespace WELLELIN.Updater
 
         public static GameVersion GetGameVersionObject(ApiGame versionsGame)
         {
-            ApiGame game = versionsGame;
             GameVersion fullVersion = new GameVersion
             {
-                Hashcommit = game.GameHashcommit,
-                Sha1Sum = game.GameSha1Sum,
-                Url = game.GameUrl,
+                Hashcommit = versionsGame.GameHashcommit,
+                Sha1Sum = versionsGame.GameSha1Sum,
+                Url = versionsGame.GameUrl,
                 IsPatch = false
             };
 
             var gamePatchVersion = GetGamePatchVersionObject(versionsGame);
             if (gamePatchVersion != null)
             {
-                Logging.WriteLine($"Target game version update is a patch {game.GameVersion} (from={gamePatchVersion.Hashcommit} to={game.GameHashcommit})");
+                Logging.WriteLine($"Target game version update is a patch {versionsGame.GameVersion} (from={gamePatchVersion.Hashcommit} to={versionsGame.GameHashcommit})");
                 return gamePatchVersion;
             }
             
-            Logging.WriteLine($"Target game version update is a full version {game.GameVersion} (sha1={game.GameHashcommit})");
+            Logging.WriteLine($"Target game version update is a full version {versionsGame.GameVersion} (sha1={versionsGame.GameHashcommit})");
             return fullVersion;
         }
 

@@ -43,11 +43,9 @@ namespace WELLELIN.Updater
 
             if (timeDelta.TotalMilliseconds > 300)
             {
-                var bps = Stats.BytesPerSecond;
                 if (timeDelta.TotalSeconds > 1)
                 {
-                    bps = Convert.ToInt64((Stats.DownloadedBytes - _lastBytesUpdate) / timeDelta.TotalSeconds);
-                    Stats.BytesPerSecond = bps;
+                    Stats.BytesPerSecond = Convert.ToInt64((Stats.DownloadedBytes - _lastBytesUpdate) / timeDelta.TotalSeconds);
                     _lastUpdateTime = now;
                     _lastBytesUpdate = Stats.DownloadedBytes;
                 }

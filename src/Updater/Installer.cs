@@ -90,7 +90,7 @@ namespace WELLELIN.Updater
             this.OnProgress(UpdateComponent.DotNet, UpdateStatus.Installing);
             using (Process installer = Process.Start(installerPath))
             {
-                int returnCode = await Common.WaitForExitAsync(installer, cancellationToken);
+                await Common.WaitForExitAsync(installer, cancellationToken);
             }
 
             return UpdateFlow.Wait;
@@ -290,7 +290,7 @@ namespace WELLELIN.Updater
             OnProgress(UpdateComponent.Webview2, UpdateStatus.Installing, 50);
             using (Process installer = Process.Start(installerPath))
             {
-                int returnCode = await Common.WaitForExitAsync(installer, cancellationToken);
+                await Common.WaitForExitAsync(installer, cancellationToken);
             }
         }
 

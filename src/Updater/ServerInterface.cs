@@ -131,17 +131,13 @@ namespace WELLELIN.Updater
         {
             var environment = Consts.LauncherStage;
             var bucketDirectory = GetLauncherS3Path(environment);
-            var apiLauncher = JsonConvert.DeserializeObject<ApiLauncher>(await GetTextFromS3(bucketDirectory+"/"+environment+ ".json"));
-
-            return apiLauncher;
+            return JsonConvert.DeserializeObject<ApiLauncher>(await GetTextFromS3(bucketDirectory+"/"+environment+ ".json"));
         }
 
         public async Task<ApiGame> GetApiGameAsync()
         {
             var environment = Consts.ClientStage;
-            var apiGame = JsonConvert.DeserializeObject<ApiGame>(await GetTextFromS3("client/windows/"+environment + ".json"));
-
-            return apiGame;
+            return JsonConvert.DeserializeObject<ApiGame>(await GetTextFromS3("client/windows/"+environment + ".json"));
         }
 
         public async Task<ApiLauncher> CreateApiLauncherFromVersionAsync(ApiLauncher sourceApiLauncher, string version)

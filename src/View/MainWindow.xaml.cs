@@ -272,8 +272,8 @@ namespace WELLELIN
 
             _adjustingDPI = true;
 
-            double factor = (double)dpiX / 96;
-            double deltaFactor = (double)dpiX / oldDpiX;
+            double factor = dpiX / 96;
+            double deltaFactor = dpiX / oldDpiX;
             Logging.WriteLine($"DPI factor is {factor}");
             Logging.WriteLine($"DPI delta factor is {deltaFactor}");
 
